@@ -16,7 +16,7 @@ namespace CouchbaseIncrementTest
         {
             Shared.DB.CBClient.Init();
 
-            var Results = new ConcurrentBag<long>();
+            var Results = new ConcurrentBag<ulong>();
             using (var bucket = Shared.DB.CBClient.Instance.OpenBucket("default"))
             {
                 // Deleting the key first makes the first Increment start a fresh counter, so
@@ -37,7 +37,7 @@ namespace CouchbaseIncrementTest
                             // right after, so this only reports duplicates it happens to see.
                             if (Results.Contains(got.Value))
                             {
-                                Console.WriteLine("Opaque: {0} Value: {1}", got.Opaque, got.Value);
+                                Console.WriteLine("Cas: {0} Value: {1}", got.Cas, got.Value);
                             }
                             Results.Add(got.Value);
                             break;
