@@ -1,7 +1,7 @@
 # Stand-in for Couchbase Server's data service, for runs and tests of the increment check:
 # the memcached binary protocol on 127.0.0.1:11210, one bucket "default" held in memory.
 # Python 3 standard library only; runs until killed.
-import json, socket, socketserver, struct, threading
+import json, socketserver, struct, threading
 
 HEADER = struct.Struct(">BBHBBHIIQ")
 CONFIG = json.dumps({
