@@ -15,11 +15,11 @@ namespace Shared.DB
     {
         public static Cluster Instance
         {
-            get { return c; }
-            set { c = value; }
+            get { return cluster; }
+            set { cluster = value; }
         }
 
-        private static Cluster c = null;
+        private static Cluster cluster = null;
 
         public static bool Init() 
         {
