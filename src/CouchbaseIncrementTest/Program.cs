@@ -53,17 +53,17 @@ namespace CouchbaseIncrementTest
                 Console.WriteLine("Last value: {0}", bucket.Increment("xxx").Value);
             }
 
-            var list = Results.Distinct().ToList();
+            var distinctValues = Results.Distinct().ToList();
 
             // Keeps only values returned more than once; its count is the number of distinct
             // duplicated values.
-            var listInDB = Results.GroupBy(x => x)
+            var doubles = Results.GroupBy(x => x)
                 .Where(x => x.Count() > 1)
                 .Select(x => x).ToList();
 
-            Console.WriteLine("ERROR: DOUBLES!!!="+list.Count + " GOT="+Results.Count);
+            Console.WriteLine("ERROR: DOUBLES!!!="+distinctValues.Count + " GOT="+Results.Count);
 
-            Console.WriteLine("WhichAreDoubles: {0}", listInDB.Count());
+            Console.WriteLine("WhichAreDoubles: {0}", doubles.Count());
             Console.WriteLine("Done");
 
             Console.ReadLine();
