@@ -59,7 +59,7 @@ namespace CouchbaseIncrementTest
             // duplicated values.
             var doubles = Results.GroupBy(x => x)
                 .Where(x => x.Count() > 1)
-                .Select(x => x).ToList();
+                .ToList();
 
             Console.WriteLine("ERROR: DOUBLES!!!="+distinctValues.Count + " GOT="+Results.Count);
 
